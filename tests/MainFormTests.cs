@@ -29,11 +29,10 @@ namespace Quake2Handler.Tests
 			Registry.ClassesRoot.DeleteSubKeyTree( "mmsh", false );
 		}
 
-		main Show()
+		void Show()
 		{
 			form = new main();
 			form.Show();
-			return form;
 		}
 
 		T Find<T>( string name ) where T : Control
@@ -41,10 +40,11 @@ namespace Quake2Handler.Tests
 			return (T) form.Controls.Find( name, true ).Single();
 		}
 
-		static void InstallCommand( string command )
+		// Writes the command value as Install does, with a path that has a space in it.
+		static void InstallCommand()
 		{
 			using( RegistryKey key = Registry.ClassesRoot.CreateSubKey( @"mmsh\shell\open\command" ) )
-				key.SetValue( "", command );
+				key.SetValue( "", "\"" + Player + "\" \"%1\"" );
 		}
 
 		// Clicks the button and answers the modal box it opens, typing fileName first where one is
@@ -105,7 +105,7 @@ namespace Quake2Handler.Tests
 			AssertEnabled( true, false, false );
 			form.Dispose();
 
-			InstallCommand( "\"" + Player + "\" \"%1\"" );
+			InstallCommand();
 			Show();
 			Assert.Equal( Player, Find<TextBox>( "txtQ2" ).Text );
 			AssertEnabled( false, false, true );
@@ -142,7 +142,7 @@ namespace Quake2Handler.Tests
 		[Fact]
 		public void RemoveDeletesTheHandlerOrShowsTheError()
 		{
-			InstallCommand( "\"" + Player + "\" \"%1\"" );
+			InstallCommand();
 			Show();
 			Assert.Equal( "URL Handler Removed", ClickAndAnswer( Find<Button>( "btnRemove" ) ) );
 			Assert.Null( Registry.ClassesRoot.OpenSubKey( "mmsh" ) );
@@ -151,7 +151,7 @@ namespace Quake2Handler.Tests
 			form.Dispose();
 
 			// The key is gone by the time Remove is clicked.
-			InstallCommand( "\"" + Player + "\" \"%1\"" );
+			InstallCommand();
 			Show();
 			Registry.ClassesRoot.DeleteSubKeyTree( "mmsh" );
 			Assert.Equal( "Error", ClickAndAnswer( Find<Button>( "btnRemove" ) ) );
