@@ -127,7 +127,7 @@ namespace Quake2Handler
 		{
 			// Inspect user permissions before continuing
 			if( !SecurityManager.IsGranted ( new FileDialogPermission( FileDialogPermissionAccess.Open ) ) ||
-				!SecurityManager.IsGranted ( new RegistryPermission( RegistryPermissionAccess.Read, @"HKEY_CLASSES_ROOT\quake2" ).Union( new RegistryPermission( RegistryPermissionAccess.Write, @"HKEY_CLASSES_ROOT\quake2" ) )))
+				!SecurityManager.IsGranted ( new RegistryPermission( RegistryPermissionAccess.Read, @"HKEY_CLASSES_ROOT\mmsh" ).Union( new RegistryPermission( RegistryPermissionAccess.Write, @"HKEY_CLASSES_ROOT\mmsh" ) )))
 			{
 				MessageBox.Show( "Insufficient .NET permissions to run from this location. Please try downloading and running the executable from the local computer or granting permissions with the 'Trust An Assembly' wizard found in '.NET Framework 1.1 Wizards' under control panel / administrative tools.", 
 					"Quake2HandlerSetup - Insufficient Permission", MessageBoxButtons.OK, MessageBoxIcon.Warning );
@@ -147,7 +147,7 @@ namespace Quake2Handler
 			{
 				// found it
 
-				string curD3Exe = (string) q2key.GetValue("");
+				string curD3Exe = (string) q2key.GetValue("", "");
 				// The command value is written as "exe" "%1", so cutting at the first space-quoted
 				// %1 and trimming quotes leaves the bare path, e.g. "C:\p\vlc.exe" "%1" becomes
 				// C:\p\vlc.exe.

@@ -18,6 +18,9 @@ namespace Quake2Handler.Tests
 		{
 			// Mono keeps HKEY_CLASSES_ROOT under this folder, so no test touches the machine's handler.
 			Environment.SetEnvironmentVariable( "MONO_REGISTRY_PATH", Path.Combine( Path.GetTempPath(), Path.GetRandomFileName() ) );
+			// The file dialog only accepts a file that exists.
+			Directory.CreateDirectory( Path.GetDirectoryName( Player ) );
+			File.WriteAllText( Player, "" );
 		}
 
 		main form;
@@ -108,6 +111,13 @@ namespace Quake2Handler.Tests
 			InstallCommand();
 			Show();
 			Assert.Equal( Player, Find<TextBox>( "txtQ2" ).Text );
+			AssertEnabled( false, false, true );
+			form.Dispose();
+
+			// An install that stopped before writing the command value still offers Remove.
+			Registry.ClassesRoot.CreateSubKey( @"mmsh\shell\open\command" ).DeleteValue( "" );
+			Show();
+			Assert.Equal( "", Find<TextBox>( "txtQ2" ).Text );
 			AssertEnabled( false, false, true );
 		}
 
