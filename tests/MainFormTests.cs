@@ -115,7 +115,8 @@ namespace Quake2Handler.Tests
 			form.Dispose();
 
 			// An install that stopped before writing the command value still offers Remove.
-			Registry.ClassesRoot.CreateSubKey( @"mmsh\shell\open\command" ).DeleteValue( "" );
+			using( RegistryKey key = Registry.ClassesRoot.CreateSubKey( @"mmsh\shell\open\command" ) )
+				key.DeleteValue( "" );
 			Show();
 			Assert.Equal( "", Find<TextBox>( "txtQ2" ).Text );
 			AssertEnabled( false, false, true );
