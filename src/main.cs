@@ -142,23 +142,23 @@ namespace Quake2Handler
 			// The handler counts as installed only when the command key exists; then only Remove
 			// is offered. Otherwise Browse is the only action, and Install stays disabled until a
 			// file is chosen.
-			RegistryKey q2key = Registry.ClassesRoot.OpenSubKey( @"mmsh\shell\open\command" );
-			if( q2key != null )
+			RegistryKey commandKey = Registry.ClassesRoot.OpenSubKey( @"mmsh\shell\open\command" );
+			if( commandKey != null )
 			{
 				// found it
 
-				string curD3Exe = (string) q2key.GetValue("", "");
+				string curHandlerExe = (string) commandKey.GetValue("", "");
 				// The command value is written as "exe" "%1", so cutting at the first space-quoted
 				// %1 and trimming quotes leaves the bare path, e.g. "C:\p\vlc.exe" "%1" becomes
 				// C:\p\vlc.exe.
-				if( curD3Exe.IndexOf(" \"%1\"") != -1 )
-					curD3Exe = curD3Exe.Substring(0, curD3Exe.IndexOf(" \"%1\""));
-				curD3Exe = curD3Exe.Trim('"');
+				if( curHandlerExe.IndexOf(" \"%1\"") != -1 )
+					curHandlerExe = curHandlerExe.Substring(0, curHandlerExe.IndexOf(" \"%1\""));
+				curHandlerExe = curHandlerExe.Trim('"');
 				btnBrowse.Enabled = false;
 				btnInstall.Enabled = false;
 				btnRemove.Enabled = true;
-				txtQ2.Text = curD3Exe;
-				q2key.Close();
+				txtQ2.Text = curHandlerExe;
+				commandKey.Close();
 				return;
 			}
 			txtQ2.Text = "(None)";
