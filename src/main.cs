@@ -235,7 +235,7 @@ namespace Quake2Handler
 		/// </summary>
 		private void btnInstall_Click(object sender, System.EventArgs e)
 		{
-			string q2exe = txtQ2.Text;
+			string handlerExe = txtQ2.Text;
 
 			// Create root
 			if( !CreateKey( "mmsh" ) )
@@ -267,12 +267,12 @@ namespace Quake2Handler
 
 				regkey = Registry.ClassesRoot.OpenSubKey("mmsh\\DefaultIcon", true);
 				// ",0" selects the first icon resource in the chosen executable.
-				regkey.SetValue( "", q2exe + ",0" );
+				regkey.SetValue( "", handlerExe + ",0" );
 				regkey.Close();
 
 				regkey = Registry.ClassesRoot.OpenSubKey("mmsh\\shell\\open\\command", true);
 				// Quoting the path keeps paths with spaces intact; "%1" receives the whole link.
-				regkey.SetValue( "", "\"" + q2exe + "\" \"%1\"" );
+				regkey.SetValue( "", "\"" + handlerExe + "\" \"%1\"" );
 				regkey.Close();
 
 				btnBrowse.Enabled = false;
