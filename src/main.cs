@@ -16,7 +16,7 @@ namespace Quake2Handler
 		private System.Windows.Forms.Button btnBrowse;
 		private System.Windows.Forms.Button btnInstall;
 		private System.Windows.Forms.Button btnRemove;
-		private System.Windows.Forms.TextBox txtQ2;
+		private System.Windows.Forms.TextBox txtHandler;
 		private System.ComponentModel.Container components = null;
 
 		public main()
@@ -40,7 +40,7 @@ namespace Quake2Handler
 		{
 			this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
 			this.groupBox1 = new System.Windows.Forms.GroupBox();
-			this.txtQ2 = new System.Windows.Forms.TextBox();
+			this.txtHandler = new System.Windows.Forms.TextBox();
 			this.btnBrowse = new System.Windows.Forms.Button();
 			this.btnInstall = new System.Windows.Forms.Button();
 			this.btnRemove = new System.Windows.Forms.Button();
@@ -55,7 +55,7 @@ namespace Quake2Handler
 			// 
 			// groupBox1
 			// 
-			this.groupBox1.Controls.Add(this.txtQ2);
+			this.groupBox1.Controls.Add(this.txtHandler);
 			this.groupBox1.Controls.Add(this.btnBrowse);
 			this.groupBox1.Location = new System.Drawing.Point(8, 8);
 			this.groupBox1.Name = "groupBox1";
@@ -64,14 +64,14 @@ namespace Quake2Handler
 			this.groupBox1.TabStop = false;
 			this.groupBox1.Text = "Curent mmsh:// URL Handler";
 			// 
-			// txtQ2
+			// txtHandler
 			// 
-			this.txtQ2.Location = new System.Drawing.Point(8, 17);
-			this.txtQ2.Name = "txtQ2";
-			this.txtQ2.ReadOnly = true;
-			this.txtQ2.Size = new System.Drawing.Size(224, 21);
-			this.txtQ2.TabIndex = 5;
-			this.txtQ2.TabStop = false;
+			this.txtHandler.Location = new System.Drawing.Point(8, 17);
+			this.txtHandler.Name = "txtHandler";
+			this.txtHandler.ReadOnly = true;
+			this.txtHandler.Size = new System.Drawing.Size(224, 21);
+			this.txtHandler.TabIndex = 5;
+			this.txtHandler.TabStop = false;
 			// 
 			// btnBrowse
 			// 
@@ -157,11 +157,11 @@ namespace Quake2Handler
 				btnBrowse.Enabled = false;
 				btnInstall.Enabled = false;
 				btnRemove.Enabled = true;
-				txtQ2.Text = curHandlerExe;
+				txtHandler.Text = curHandlerExe;
 				commandKey.Close();
 				return;
 			}
-			txtQ2.Text = "(None)";
+			txtHandler.Text = "(None)";
 			btnBrowse.Enabled = true;
 			btnRemove.Enabled = false;
 			btnInstall.Enabled = false;
@@ -177,7 +177,7 @@ namespace Quake2Handler
 				Registry.ClassesRoot.DeleteSubKeyTree( "mmsh" );
 
 				// Reset the UI
-				txtQ2.Text = "(None)";
+				txtHandler.Text = "(None)";
 				btnBrowse.Enabled = true;
 				btnRemove.Enabled = false;
 				btnInstall.Enabled = false;
@@ -203,7 +203,7 @@ namespace Quake2Handler
 				btnBrowse.Enabled = true;
 				btnInstall.Enabled = true;
 				btnRemove.Enabled = false;
-				txtQ2.Text = filename;
+				txtHandler.Text = filename;
 			}
 
 		}
@@ -235,7 +235,7 @@ namespace Quake2Handler
 		/// </summary>
 		private void btnInstall_Click(object sender, System.EventArgs e)
 		{
-			string handlerExe = txtQ2.Text;
+			string handlerExe = txtHandler.Text;
 
 			// Create root
 			if( !CreateKey( "mmsh" ) )

@@ -104,13 +104,13 @@ namespace Quake2Handler.Tests
 		public void LoadShowsNoneOrTheInstalledPath()
 		{
 			Show();
-			Assert.Equal( "(None)", Find<TextBox>( "txtQ2" ).Text );
+			Assert.Equal( "(None)", Find<TextBox>( "txtHandler" ).Text );
 			AssertEnabled( true, false, false );
 			form.Dispose();
 
 			InstallCommand();
 			Show();
-			Assert.Equal( Player, Find<TextBox>( "txtQ2" ).Text );
+			Assert.Equal( Player, Find<TextBox>( "txtHandler" ).Text );
 			AssertEnabled( false, false, true );
 			form.Dispose();
 
@@ -118,7 +118,7 @@ namespace Quake2Handler.Tests
 			using( RegistryKey key = Registry.ClassesRoot.CreateSubKey( @"mmsh\shell\open\command" ) )
 				key.DeleteValue( "" );
 			Show();
-			Assert.Equal( "", Find<TextBox>( "txtQ2" ).Text );
+			Assert.Equal( "", Find<TextBox>( "txtHandler" ).Text );
 			AssertEnabled( false, false, true );
 		}
 
@@ -127,7 +127,7 @@ namespace Quake2Handler.Tests
 		{
 			Show();
 			ClickAndAnswer( Find<Button>( "btnBrowse" ), Player );
-			Assert.Equal( Player, Find<TextBox>( "txtQ2" ).Text );
+			Assert.Equal( Player, Find<TextBox>( "txtHandler" ).Text );
 			AssertEnabled( true, true, false );
 		}
 
@@ -157,7 +157,7 @@ namespace Quake2Handler.Tests
 			Show();
 			Assert.Equal( "URL Handler Removed", ClickAndAnswer( Find<Button>( "btnRemove" ) ) );
 			Assert.Null( Registry.ClassesRoot.OpenSubKey( "mmsh" ) );
-			Assert.Equal( "(None)", Find<TextBox>( "txtQ2" ).Text );
+			Assert.Equal( "(None)", Find<TextBox>( "txtHandler" ).Text );
 			AssertEnabled( true, false, false );
 			form.Dispose();
 
@@ -166,7 +166,7 @@ namespace Quake2Handler.Tests
 			Show();
 			Registry.ClassesRoot.DeleteSubKeyTree( "mmsh" );
 			Assert.Equal( "Error", ClickAndAnswer( Find<Button>( "btnRemove" ) ) );
-			Assert.Equal( Player, Find<TextBox>( "txtQ2" ).Text );
+			Assert.Equal( Player, Find<TextBox>( "txtHandler" ).Text );
 			AssertEnabled( false, false, true );
 		}
 	}
